@@ -27,7 +27,9 @@ public static class StartSplash {
                 ShowInTaskbar = false,
                 TopMost = true,
                 BackColor = Color.White,
-                Text = Application.ProductName
+                Text = Application.ProductName,
+                AutoSize = true,
+                AutoSizeMode = AutoSizeMode.GrowAndShrink
             };
             FlowLayoutPanel content = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Padding = new Padding(12) };
             foreach (byte[] picture in new[] { logoFolded, loadingWords }) {
@@ -39,7 +41,6 @@ public static class StartSplash {
                 content.Controls.Add(new Label { Text = form.Text, AutoSize = true, Font = new Font(FontFamily.GenericSansSerif, 16f) });
             }
             form.Controls.Add(content);
-            form.ClientSize = content.PreferredSize;
             // Close may have been asked before the window had a handle to post to.
             form.HandleCreated += (sender, e) => {
                 lock (gate) {

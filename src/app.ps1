@@ -134,6 +134,15 @@ function Get-FrozenPicture([Drawing.Rectangle]$rect) {
     $script:frozenShot.Clone($area, $script:frozenShot.PixelFormat)
 }
 
+function New-FocusForm {
+    # A borderless topmost window that, unlike the others, takes the focus, so that Esc closes it.
+    $window = New-Object OverlayForm
+    $window.SetInteractive($true)
+    $window.KeyPreview = $true
+    $window.Add_KeyDown({ if ($_.KeyCode -eq 'Escape') { $this.Close() } })
+    $window
+}
+
 function Select-ScreenArea([scriptblock]$chosen) {
     # Freezes the screen, shows the frozen picture over every monitor and lets the user drag an
     # area on it; $chosen gets the area in screen coordinates. Esc gives up.
@@ -142,13 +151,8 @@ function Select-ScreenArea([scriptblock]$chosen) {
     $script:frozenShot = Copy-Screen $bounds
     $script:dragArea = [Drawing.Rectangle]::Empty
     $script:dragChosen = $chosen
-    $overlay = New-Object Windows.Forms.Form
-    $overlay.FormBorderStyle = 'None'
-    $overlay.StartPosition = 'Manual'
+    $overlay = New-FocusForm
     $overlay.Bounds = $bounds
-    $overlay.ShowInTaskbar = $false
-    $overlay.TopMost = $true
-    $overlay.KeyPreview = $true
     $overlay.Cursor = [Windows.Forms.Cursors]::Cross
     $overlay.BackgroundImageLayout = 'None'
     $overlay.BackgroundImage = $script:frozenShot
@@ -168,7 +172,6 @@ function Select-ScreenArea([scriptblock]$chosen) {
             & $dragChosen (New-Object Drawing.Rectangle ($dragArea.X + $origin.X), ($dragArea.Y + $origin.Y), $dragArea.Width, $dragArea.Height)
         }
     })
-    $overlay.Add_KeyDown({ if ($_.KeyCode -eq 'Escape') { $this.Close() } })
     $overlay.Show()
     $overlay.Activate()
 }
@@ -214,12 +217,7 @@ function Update-Quick {
 function Show-QuickPopup([Drawing.Rectangle]$area, [string]$read, [string]$translated) {
     # Beside the area: the read text in the comic font, the translation under it. A click or Esc
     # closes it.
-    $popup = New-Object Windows.Forms.Form
-    $popup.FormBorderStyle = 'None'
-    $popup.StartPosition = 'Manual'
-    $popup.ShowInTaskbar = $false
-    $popup.TopMost = $true
-    $popup.KeyPreview = $true
+    $popup = New-FocusForm
     $popup.BackColor = [Drawing.Color]::FromArgb(255, 252, 235)
     $wrap = New-Object Drawing.Size ([math]::Max(280, [math]::Min(520, $area.Width))), 0
     $readLabel = New-Object Windows.Forms.Label -Property @{ Text = $read; Font = $readFont; ForeColor = [Drawing.Color]::DimGray; MaximumSize = $wrap; UseCompatibleTextRendering = $true }
@@ -236,7 +234,6 @@ function Show-QuickPopup([Drawing.Rectangle]$area, [string]$read, [string]$trans
     if ($left + $popup.Width -gt $screen.Right) { $left = [math]::Max($screen.Left, $area.Left - $popup.Width - 8) }
     $popup.Location = New-Object Drawing.Point $left, ([math]::Max($screen.Top, [math]::Min($area.Top, $screen.Bottom - $popup.Height)))
     foreach ($target in @($popup, $readLabel, $translatedLabel)) { $target.Add_Click({ $this.FindForm().Close() }) }
-    $popup.Add_KeyDown({ if ($_.KeyCode -eq 'Escape') { $this.Close() } })
     $popup.Show()
     $popup
 }
