@@ -10,6 +10,9 @@ using System.Windows.Forms;
 /// never takes the focus from the game.
 /// </summary>
 public class OverlayForm : Form {
+    [DllImport("user32.dll")]
+    private static extern bool SetWindowPos(IntPtr window, IntPtr after, int x, int y, int width, int height, int flags);
+
     public OverlayForm() {
         FormBorderStyle = FormBorderStyle.None;
         StartPosition = FormStartPosition.Manual;
@@ -29,6 +32,15 @@ public class OverlayForm : Form {
         InteractiveMode = on;
         UpdateStyles();
         if (on && Visible) Activate();
+    }
+
+    /// <summary>
+    /// Puts the window back above other topmost windows, such as a game's, without activating it
+    /// (setting TopMost again would activate it).
+    /// </summary>
+    public void KeepOnTop() {
+        // HWND_TOPMOST with SWP_NOSIZE, SWP_NOMOVE and SWP_NOACTIVATE.
+        if (IsHandleCreated) SetWindowPos(Handle, new IntPtr(-1), 0, 0, 0, 0, 0x13);
     }
 
     protected override bool ShowWithoutActivation {
@@ -64,7 +76,8 @@ public class FloatingBar : OverlayForm {
     private readonly Image logo;
     private readonly Image logoFolded;
     private readonly Image sheet;
-    private readonly ToolTip tips = new ToolTip();
+    // ShowAlways, since the bar is never the active window.
+    private readonly ToolTip tips = new ToolTip { ShowAlways = true };
     private readonly List<int> hotKeys = new List<int>();
     private int expanded;
     private bool dimmed;

@@ -525,12 +525,7 @@ $floatTimer.Add_Tick({
         $bar.Show()
     }
     # Games that take the top make the bar and the subtitle claim it back.
-    foreach ($window in @($bar, $subForm)) {
-        if ($window.Visible -and -not $window.InteractiveMode) {
-            $window.TopMost = $false
-            $window.TopMost = $true
-        }
-    }
+    foreach ($window in @($bar, $subForm)) { if ($window.Visible) { $window.KeepOnTop() } }
 })
 
 $speechTimer = New-Object Windows.Forms.Timer
