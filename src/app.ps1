@@ -386,7 +386,12 @@ $updateCheck = $null
 
 function Update-UpdateCheck {
     # The copy that installed this version may still be ending; its file goes once it can.
-    if ($appUpdateReadyPath -and [IO.File]::Exists($appUpdateReadyPath)) { try { [IO.File]::Delete($appUpdateReadyPath) } catch { } }
+    if ($appUpdateReadyPath) {
+        try {
+            [IO.File]::Delete($appUpdateReadyPath)
+            $script:appUpdateReadyPath = $null
+        } catch { }
+    }
     if (-not $updateCheck -or -not $updateCheck.IsCompleted) { return }
     $check = $updateCheck
     $script:updateCheck = $null
