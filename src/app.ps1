@@ -26,6 +26,7 @@ $learned = Read-Pairs (Join-Path $appDataRoot 'ocr-learned.txt')
 
 # Windows' own OCR through WinRT. It runs in a PowerShell of its own, so the UI never waits for it:
 # it takes a PNG and gives each line's text and box.
+$ocrPool = $null
 $ocrScript = {
     param([byte[]]$png)
     $ErrorActionPreference = 'Stop'
@@ -57,7 +58,13 @@ function Start-Ocr([Drawing.Bitmap]$picture) {
     $buffer = New-Object IO.MemoryStream
     $picture.Save($buffer, [Drawing.Imaging.ImageFormat]::Png)
     $picture.Dispose()
+    # Two runspaces, one for F2 and one for Auto, made at the first OCR and reused by every later one.
+    if (-not $ocrPool) {
+        $script:ocrPool = [runspacefactory]::CreateRunspacePool(1, 2)
+        $ocrPool.Open()
+    }
     $shell = [PowerShell]::Create().AddScript($ocrScript.ToString()).AddArgument($buffer.ToArray())
+    $shell.RunspacePool = $ocrPool
     [pscustomobject]@{ Shell = $shell; Handle = $shell.BeginInvoke() }
 }
 
