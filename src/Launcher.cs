@@ -55,6 +55,11 @@ internal class Launcher {
         AppDomain.CurrentDomain.AssemblyResolve += (sender, resolve) => {
             string assemblyName = new AssemblyName(resolve.Name).Name;
             if (assemblyName.StartsWith("Microsoft.Web.WebView2.")) {
+                // A copy loaded for an earlier request is handed out again, so every caller sees the
+                // same types.
+                foreach (Assembly loaded in AppDomain.CurrentDomain.GetAssemblies()) {
+                    if (loaded.GetName().Name == assemblyName) return loaded;
+                }
                 byte[] assemblyBytes = ReadBytes(assemblyName + ".dll");
                 if (assemblyBytes != null) return Assembly.Load(assemblyBytes);
             }
