@@ -12,8 +12,8 @@ public sealed class GoogleLens
 {
 public static readonly GoogleLens Instance = new GoogleLens();
 /// <summary>
-/// The prepared page always targets this language. The target passed to TranslateAsync is used only
-/// when the page has to be reopened.
+/// The prepared page always targets this language. A translation into another target reopens the
+/// page with that target.
 /// </summary>
 const string ImagesPage="https://translate.google.com/?sl=auto&tl=th&op=images";
 // where the picture goes: a hidden Google field that accepts pictures
@@ -127,6 +127,8 @@ if(have==null||have.Length!=dll.Length)File.WriteAllBytes(loader,dll);
 }
 if(LoadLibrary(loader)==IntPtr.Zero)
 throw new InvalidOperationException("WebView2Loader.dll could not be loaded");
+// the window of a start that failed is closed before another is made
+if(form!=null)form.Dispose();
 form=new HiddenForm();
 // kept off screen, so translating never steals the window
 form.FormBorderStyle=FormBorderStyle.None;
@@ -192,8 +194,9 @@ await preparing;
 }
 // the first use pays for starting the browser; others reuse it
 await WithinTask(EnsureStarted(),40000,"the browser did not start");
-// The page counts as ready only if it was prepared and the picture field still exists.
-bool ready=prepared&&(await Eval("!!document.querySelector('input[type=file][accept*=\"image\"]')"))=="true";
+// The page counts as ready only if it was prepared for this target and the picture field still
+// exists.
+bool ready=prepared&&ImagesPage.Contains("&tl="+target+"&")&&(await Eval("!!document.querySelector('input[type=file][accept*=\"image\"]')"))=="true";
 // a prepared page is used once; if it is not ready, open it now
 prepared=false;
 if(!ready)
