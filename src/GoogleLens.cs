@@ -30,7 +30,7 @@ protected override CreateParams CreateParams
 get{
 CreateParams p=base.CreateParams;
 // no focus and hidden from alt-tab: it must never be seen
-p.ExStyle|=(int)0x08000000|(int)0x00000080;
+p.ExStyle|=0x08000000|0x00000080;
 return p;
 }
 }
