@@ -90,8 +90,7 @@ for(int i=0;i<40 && !found;i++)
 {
 // switch to pictures while the page is only in the background
 await Eval("(()=>{const b=Array.from(document.querySelectorAll('button,[role=tab]')).find(x=>(x.getAttribute('aria-label')||'').trim()=='Image translation'); if(b) b.click(); return 1})()");
-string has=await Eval("!!document.querySelector('input[type=file][accept*=\"image\"]')");
-found=has=="true";
+found=(await Eval("!!document.querySelector('input[type=file][accept*=\"image\"]')"))=="true";
 if(!found)await Task.Delay(200);
 }
 prepared=found;
@@ -212,8 +211,7 @@ for(int i=0;i<40 && !used;i++)
 {
 // switch to pictures, then check the button is really there
 await Eval("(()=>{const b=Array.from(document.querySelectorAll('button,[role=tab]')).find(x=>(x.getAttribute('aria-label')||'').trim()=='Image translation'); if(b) b.click(); return 1})()");
-string has=await Eval("!!document.querySelector('input[type=file][accept*=\"image\"]')");
-used=has=="true";
+used=(await Eval("!!document.querySelector('input[type=file][accept*=\"image\"]')"))=="true";
 if(!used)await Task.Delay(200);
 }
 if(!used)throw new InvalidOperationException("the page has no place for a picture (Google changed it?)");
@@ -229,8 +227,7 @@ bool shown=false;
 // The loop checks 80 times at 150 ms, so it waits about 12 s plus the script time.
 for(int i=0;i<80 && !shown;i++)
 {
-string found2=await Eval("[...document.images].some(i=>i.src.startsWith('blob:')&&i.naturalWidth>100)");
-shown=found2=="true";
+shown=(await Eval("[...document.images].some(i=>i.src.startsWith('blob:')&&i.naturalWidth>100)"))=="true";
 if(!shown)await Task.Delay(150);
 }
 if(!shown)throw new TimeoutException("Google did not give the translated picture");
