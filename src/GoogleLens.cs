@@ -90,7 +90,7 @@ for(int i=0;i<40 && !found;i++)
 {
 // switch to pictures while the page is only in the background
 await Eval("(()=>{const b=Array.from(document.querySelectorAll('button,[role=tab]')).find(x=>(x.getAttribute('aria-label')||'').trim()=='Image translation'); if(b) b.click(); return 1})()");
-found=(await Eval("!!document.querySelector('input[type=file][accept*=\"image\"]')"))=="true";
+found=(await Eval("!!"+ImageInput))=="true";
 if(!found)await Task.Delay(200);
 }
 prepared=found;
@@ -195,7 +195,7 @@ await preparing;
 await WithinTask(EnsureStarted(),40000,"the browser did not start");
 // The page counts as ready only if it was prepared for this target and the picture field still
 // exists.
-bool ready=prepared&&ImagesPage.Contains("&tl="+target+"&")&&(await Eval("!!document.querySelector('input[type=file][accept*=\"image\"]')"))=="true";
+bool ready=prepared&&ImagesPage.Contains("&tl="+target+"&")&&(await Eval("!!"+ImageInput))=="true";
 // a prepared page is used once; if it is not ready, open it now
 prepared=false;
 if(!ready)
@@ -211,7 +211,7 @@ for(int i=0;i<40 && !used;i++)
 {
 // switch to pictures, then check the button is really there
 await Eval("(()=>{const b=Array.from(document.querySelectorAll('button,[role=tab]')).find(x=>(x.getAttribute('aria-label')||'').trim()=='Image translation'); if(b) b.click(); return 1})()");
-used=(await Eval("!!document.querySelector('input[type=file][accept*=\"image\"]')"))=="true";
+used=(await Eval("!!"+ImageInput))=="true";
 if(!used)await Task.Delay(200);
 }
 if(!used)throw new InvalidOperationException("the page has no place for a picture (Google changed it?)");
