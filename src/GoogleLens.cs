@@ -204,23 +204,23 @@ Step="opening Google Translate";
 await Within(Navigate("https://translate.google.com/?sl=auto&tl="+target+"&op=images"),30000,"Google Translate did not open");
 }
 Step="choosing images";
-// When the page is ready, used starts true and the loop below is skipped.
-bool used=ready;
+// When the page is ready, found starts true and the loop below is skipped.
+bool found=ready;
 // The loop tries at most 40 times with a 200 ms pause, so it waits about 8 s plus the script time.
-for(int i=0;i<40 && !used;i++)
+for(int i=0;i<40 && !found;i++)
 {
 // switch to pictures, then check the button is really there
 await Eval("(()=>{const b=Array.from(document.querySelectorAll('button,[role=tab]')).find(x=>(x.getAttribute('aria-label')||'').trim()=='Image translation'); if(b) b.click(); return 1})()");
-used=(await Eval("!!"+ImageInput))=="true";
-if(!used)await Task.Delay(200);
+found=(await Eval("!!"+ImageInput))=="true";
+if(!found)await Task.Delay(200);
 }
-if(!used)throw new InvalidOperationException("the page has no place for a picture (Google changed it?)");
+if(!found)throw new InvalidOperationException("the page has no place for a picture (Google changed it?)");
 Step="sending the picture";
 // give the page the picture itself through the DevTools protocol
-Dictionary<string,object> found=await Cdp("Runtime.evaluate",new Dictionary<string,object>{{"expression",ImageInput}});
-Dictionary<string,object> target2=found["result"] as Dictionary<string,object>;
-if(target2==null||!target2.ContainsKey("objectId"))throw new InvalidOperationException("the place for a picture could not be reached");
-await Cdp("DOM.setFileInputFiles",new Dictionary<string,object>{{"files",new object[]{pngPath}},{"objectId",target2["objectId"]}});
+Dictionary<string,object> evaluated=await Cdp("Runtime.evaluate",new Dictionary<string,object>{{"expression",ImageInput}});
+Dictionary<string,object> field=evaluated["result"] as Dictionary<string,object>;
+if(field==null||!field.ContainsKey("objectId"))throw new InvalidOperationException("the place for a picture could not be reached");
+await Cdp("DOM.setFileInputFiles",new Dictionary<string,object>{{"files",new object[]{pngPath}},{"objectId",field["objectId"]}});
 Step="Google is translating";
 // the page shows the result as a picture once it is done
 bool shown=false;
